@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using SystemMetrics;
+using static DotNetXmppPipe.SystemMetrics;
 
 namespace DotNetXmppPipe
 {

@@ -112,7 +112,10 @@ namespace DotNetXmppPipe
         }
         void DoPing()
         {
-
+            if (m_xmppClient != null)
+            {
+                m_xmppClient.SendPing();
+            }
         }
     }
 }

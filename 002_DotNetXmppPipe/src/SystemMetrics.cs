@@ -560,7 +560,8 @@ namespace DotNetXmppPipe
                     continue;
                 }
 
-                var stats = nic.GetIPStatistics();
+                // The interface's byte counts; Mono implements only the IPv4 form of this call.
+                var stats = nic.GetIPv4Statistics();
 
                 var card = new NetworkCard
                 {
