@@ -179,6 +179,10 @@ namespace DotNetXmppPipe
             }
 
             var currentMetrics = cachedMetrics;
+            if (currentMetrics != null)
+            {
+                MetricsUpdated?.Invoke(this, currentMetrics);
+            }
         }
 
         public void ClientConnected()
