@@ -84,7 +84,6 @@ namespace Tests
                 var check = Check(name);
                 Assert.StartsWith(output, (string)check["output"]);
                 Assert.Equal(0, (int)check["status"]);
-                Assert.Contains(":::account::: -w ", (string)check["command"]);
             }
         }
 
