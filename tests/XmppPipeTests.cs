@@ -17,7 +17,7 @@ namespace Tests
     /// Runs against the Prosody that .ci/run starts, where pipe@localhost and peer@localhost are in
     /// each other's roster. Each test signs in with resources of its own.
     /// </summary>
-    public class XmppPipeTests
+    public class XmppPipeTests : IDisposable
     {
         private static readonly XNamespace Ping = "urn:xmpp:ping";
         private readonly string _id = Guid.NewGuid().ToString("N").Substring(0, 8);
@@ -32,6 +32,14 @@ namespace Tests
             _peer.Iq += (sender, stanza) => _received.Add(stanza);
             _peer.Connect();
             _peer.Send(new XMPPPresence());
+        }
+
+        /// <summary>
+        /// Goes offline, so that no later test's pipe takes this peer for its own.
+        /// </summary>
+        public void Dispose()
+        {
+            _peer.Send(new XMPPPresence { Type = "unavailable" });
         }
 
         private JID PipeJid => new JID("pipe@localhost/" + _id);
@@ -119,7 +127,10 @@ namespace Tests
                 pipe.StandardInput.WriteLine(command);
                 if (closeStdin)
                     pipe.StandardInput.Close();
-                Assert.True(pipe.WaitForExit(20000), command);
+                var exited = pipe.WaitForExit(20000);
+                if (!exited)
+                    pipe.Kill();
+                Assert.True(exited, command);
             }
         }
 
