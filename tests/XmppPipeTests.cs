@@ -100,7 +100,7 @@ namespace Tests
         }
     
         [Fact]
-        public void CommandsSuspendWakeUpPingAndExit()
+        public void CommandsSuspendWakeUpPingAndExitAndTheEndOfInputEndsThePipe()
         {
             var exit = new ManualResetEvent(false);
             ICommandListerner parser = new Parser(exit);
@@ -115,7 +115,7 @@ namespace Tests
             parser.OnRead("exit");
             Assert.True(exit.WaitOne(0));
 
-            foreach (var (command, closeStdin) in new[] { ("exit", true), ("quit", false) })
+            foreach (var (command, closeStdin) in new[] { ("exit", false), ("quit", false), ("ping", true) })
             {
                 var pipe = Process.Start(new ProcessStartInfo("mono", "DotNetXmppPipe.exe pipe@localhost/" + _id + command + " pipe-secret")
                 {
@@ -150,7 +150,7 @@ namespace Tests
             var stopwatch = Stopwatch.StartNew();
             var next = XElement.Parse(((XMPPMessage)FromPipe(report, 12)).Text);
             Assert.InRange(stopwatch.Elapsed.TotalSeconds, 7, 13);
-            Assert.StartsWith("Search failed:", next.Element("WindowsUpdateStatus").Element("StatusMessage").Value);
+            Assert.Null(next.Element("WindowsUpdateStatus"));
 
             var ping = new XMPPIq("get") { To = PipeJid };
             ping.Add(new XElement(Ping + "ping"));

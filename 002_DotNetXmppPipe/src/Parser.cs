@@ -17,6 +17,13 @@ namespace DotNetXmppPipe
 
         void ICommandListerner.OnRead(string line)
         {
+            // A null line is the end of input, which ends the program like "exit".
+            if (line == null)
+            {
+                m_manualResetEvent.Set();
+                return;
+            }
+
             // A line starting with '{' or '[' is treated as a structured payload and is not also
             // run as a command.
             if (line.StartsWith("{") || line.StartsWith("["))
@@ -32,8 +39,6 @@ namespace DotNetXmppPipe
                 ProcessMessage(line);
             }
 
-            // A null line (end of input) would throw on StartsWith above; the reader loop catches
-            // that and stops reading.
             System.Console.WriteLine("command line: {0}", line);
             ProcessLine(line);
         }

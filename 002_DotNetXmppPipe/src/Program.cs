@@ -32,7 +32,7 @@ namespace DotNetXmppPipe
 
                 stdInOut.Run();
 
-                // Blocks until "exit" or "quit" sets the event.
+                // Blocks until "exit", "quit" or the end of input sets the event.
                 manualResetEvent.WaitOne();
             }
             else

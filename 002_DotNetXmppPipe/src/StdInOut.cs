@@ -31,12 +31,15 @@ namespace DotNetXmppPipe
         public void Run()
         {
             m_running = true;
-            Thread thread = new Thread(new ThreadStart(StartListeningToConsole));
+            // A background thread, so a reader blocked on input doesn't keep the process alive after
+            // Main returns.
+            Thread thread = new Thread(new ThreadStart(StartListeningToConsole)) { IsBackground = true };
             thread.Start();
         }
 
         /// <summary>
-        /// Any exception from ReadLine or a listener ends the loop for good; nothing restarts it.
+        /// End of input is handed on as a null line and ends the loop; an exception is written to
+        /// standard error and reading goes on, save the abort that ends the process.
         /// </summary>
         private void StartListeningToConsole()
         {
@@ -45,11 +48,12 @@ namespace DotNetXmppPipe
                 try
                 {
                     var stdIn = Console.ReadLine();
+                    m_running = stdIn != null;
                     OnRead(stdIn);
                 }
-                catch (Exception)
+                catch (Exception ex) when (!(ex is ThreadAbortException))
                 {
-                    m_running = false;
+                    Console.Error.WriteLine(ex.Message);
                 }
             }
         }

@@ -304,6 +304,10 @@ namespace DotNetXmppPipe
                 {
                     // Optionally log or ignore
                 }
+                finally
+                {
+                    proc.Dispose();
+                }
             }
 
             // Clean up closed processes

@@ -73,8 +73,9 @@ namespace DotNetXmppPipe
             try
             {
                 var updated = await QueryUpdateStatusAsync();
-                updated.IsInitialized = true;
-                updated.LastChecked = DateTime.Now;
+                // Only a finished check is stamped; an error status stays uninitialized.
+                if (updated.IsInitialized)
+                    updated.LastChecked = DateTime.Now;
 
                 lock (_lock)
                 {
@@ -183,6 +184,7 @@ namespace DotNetXmppPipe
                         var systemInfoType = Type.GetTypeFromCLSID(new Guid("C01B9BA0-BEA7-41BA-B604-D0A36F469133"));
                         var sysInfo = (ISystemInformation)Activator.CreateInstance(systemInfoType);
                         rebootRequired = sysInfo.RebootRequired;
+                        Marshal.ReleaseComObject(sysInfo);
                     }
                     catch (Exception) {}
 
@@ -197,7 +199,8 @@ namespace DotNetXmppPipe
                     {
                         UpdatesAvailable = hasUpdates,
                         RestartRequired = rebootRequired,
-                        StatusMessage = statusMessage
+                        StatusMessage = statusMessage,
+                        IsInitialized = true
                     };
                 }
                 catch (Exception ex)

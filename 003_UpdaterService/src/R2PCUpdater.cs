@@ -83,6 +83,7 @@ namespace UpdaterService
                         System.Diagnostics.EventLogEntryType.Information);
                 }
             }
+            controller.Dispose();
         }
 
         private void CheckEvery2Days()
@@ -169,6 +170,8 @@ namespace UpdaterService
                 try
                 {
                     proc.Kill();
+                    // Kill returns at once; waiting lets go of the files before the install.
+                    proc.WaitForExit();
                 }
                 catch (Win32Exception)
                 {
@@ -225,6 +228,7 @@ namespace UpdaterService
                 try
                 {
                     proc.Kill();
+                    proc.WaitForExit();
                 }
                 catch (Win32Exception)
                 {
