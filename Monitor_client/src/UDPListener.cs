@@ -174,13 +174,11 @@ namespace Monitor_client
                     break;
                 case MonitoringEventType.AuthFail:
                     // notify of auth failed
-                    string remoteIP3 = (string)json["remote_ip"];
-                    Notify(eventCode, sessionID, remoteIP3, remoteJid);
+                    Notify(eventCode, sessionID, (string)json["remote_ip"], remoteJid);
                     break;
                 case MonitoringEventType.AuthSuccess:
                     // notify of auth succeeded
-                    string remoteIP2 = (string)json["remote_ip"];
-                    Notify(eventCode, sessionID, remoteIP2, remoteJid);
+                    Notify(eventCode, sessionID, (string)json["remote_ip"], remoteJid);
                     break;
                 // These events are accepted but never reported.
                 case MonitoringEventType.ConnAttempt:
