@@ -337,7 +337,7 @@ namespace DotNetXmppPipe
 
                 networkInfo = GetNetworkInfo();
 
-                Microsoft.VisualBasic.Devices.ComputerInfo ci = new ComputerInfo(); ;
+                ComputerInfo ci = new ComputerInfo();
                 ulong totalMemory = ci.TotalPhysicalMemory / (1024 * 1024);
                 this.totalMemory = totalMemory;
 
@@ -353,10 +353,9 @@ namespace DotNetXmppPipe
 
                 updateStatus = GetUpdateStatus();
 
-                ulong computedMemoryUsage = 0;
                 // Unsigned subtraction; if available memory reported is larger than total, this
                 // wraps instead of going to 0, and Math.Max does not catch it.
-                computedMemoryUsage = Math.Max(0, ((totalMemory - ((ci.AvailablePhysicalMemory / (1024 * 1024))))));
+                ulong computedMemoryUsage = Math.Max(0, totalMemory - ci.AvailablePhysicalMemory / (1024 * 1024));
 
                 var eventArgs = new SystemMetricsEventArgs
                 {
