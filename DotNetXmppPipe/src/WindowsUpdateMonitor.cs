@@ -52,10 +52,9 @@ namespace DotNetXmppPipe
                 LastChecked = null
             };
 
-            // The default of 1440 minutes is one day between checks.
-            var intervalMs = TimeSpan.FromMinutes(intervalMinutes).TotalMilliseconds;
-            // A zero due time starts the first check at once on a thread-pool thread.
-            _timer = new Timer(OnTimerElapsed, null, TimeSpan.Zero, TimeSpan.FromMilliseconds(intervalMs));
+            // The default of 1440 minutes is one day between checks. A zero due time starts the
+            // first check at once on a thread-pool thread.
+            _timer = new Timer(OnTimerElapsed, null, TimeSpan.Zero, TimeSpan.FromMinutes(intervalMinutes));
         }
 
         /// <summary>
@@ -147,12 +146,11 @@ namespace DotNetXmppPipe
                     }
                     catch (COMException comEx)
                     {
-                        string msg = $"WUA COM Error 0x{comEx.ErrorCode:X8}: {comEx.Message}";
                         return new WindowsUpdateStatus
                         {
                             UpdatesAvailable = false,
                             RestartRequired = false,
-                            StatusMessage = msg,
+                            StatusMessage = $"WUA COM Error 0x{comEx.ErrorCode:X8}: {comEx.Message}",
                             IsInitialized = false
                         };
                     }
