@@ -31,7 +31,7 @@ namespace DotNetXmppPipe
         }
 
         /// <summary>
-        /// Never assigned in the shown code, so it stays null.
+        /// Never assigned, so it stays null.
         /// </summary>
         public CapabilitiesManager CapbilitiesManager { get; private set; }
 

@@ -33,7 +33,7 @@ namespace DotNetXmppPipe
             m_running = true;
             // A background thread, so a reader blocked on input doesn't keep the process alive after
             // Main returns.
-            Thread thread = new Thread(new ThreadStart(StartListeningToConsole)) { IsBackground = true };
+            Thread thread = new Thread(StartListeningToConsole) { IsBackground = true };
             thread.Start();
         }
 
